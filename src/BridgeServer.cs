@@ -133,13 +133,13 @@ internal sealed class BridgeServer : IDisposable
                 }
 
                 var (status, body, category) = Answer(method, path, authorization);
+                Log(remote, method, path, status, category);
                 var content = Encoding.UTF8.GetBytes(body);
                 var head = Encoding.ASCII.GetBytes(
                     $"HTTP/1.1 {status} {Reason(status)}\r\nContent-Type: application/json\r\n"
                     + $"Content-Length: {content.Length}\r\nConnection: close\r\n\r\n");
                 stream.Write(head, 0, head.Length);
                 stream.Write(content, 0, content.Length);
-                Log(remote, method, path, status, category);
             }
             catch (IOException)
             {
