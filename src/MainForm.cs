@@ -320,7 +320,7 @@ public sealed class MainForm : Form
         var addresses = _bridge?.BindAddresses.Select(ip => $"http://{ip}:{BridgeServer.Port}").ToList()
                         ?? new List<string> { $"http://127.0.0.1:{BridgeServer.Port}" };
         if (addresses.Count == 0) addresses.Add($"http://127.0.0.1:{BridgeServer.Port}");
-        var dlg = new Form { Text = "DeskBridge", Width = 560, Height = 600, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
+        using var dlg = new Form { Text = "DeskBridge", Width = 560, Height = 600, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
         var body = new Label
         {
             Dock = DockStyle.Fill,

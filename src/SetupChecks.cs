@@ -1,6 +1,7 @@
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -166,7 +167,8 @@ internal static class SetupChecks
 
     private static CheckItem CheckSshAuthorizedKeys()
     {
-        bool admin = IsBuiltinAdministratorsMember(WindowsIdentity.GetCurrent());
+        using var identity = WindowsIdentity.GetCurrent();
+        bool admin = IsBuiltinAdministratorsMember(identity);
         string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         string userFile = Path.Combine(profile, ".ssh", "authorized_keys");
         string adminFile = Path.Combine(
@@ -513,6 +515,7 @@ internal static class SetupChecks
         bool sawGlobal = false;
         string[]? matched = null;
         string? matchLabel = null;
+        string? blockLabel = null;
         bool inMatch = false;
         bool matchApplies = false;
 
@@ -552,10 +555,7 @@ internal static class SetupChecks
                     // Match.
                     inMatch = true;
                     matchApplies = MatchApplies(tokens.Skip(1).ToArray(), isAdmin);
-                    if (matchApplies)
-                    {
-                        matchLabel = "sshd_config Match " + string.Join(" ", tokens.Skip(1));
-                    }
+                    blockLabel = "sshd_config Match " + string.Join(" ", tokens.Skip(1));
                     continue;
                 }
 
@@ -573,9 +573,12 @@ internal static class SetupChecks
                     continue;
                 }
 
-                if (matchApplies)
+                // sshd keeps the first value that an applying block sets, and the label names that
+                // block.
+                if (matchApplies && matched is null)
                 {
                     matched = values;
+                    matchLabel = blockLabel;
                 }
             }
         }
@@ -604,7 +607,7 @@ internal static class SetupChecks
         return new ParsedKeyFile(path, source);
     }
 
-    /// Conservative subset of sshd Match conditions: Group administrators and User name.
+    /// Conservative subset of sshd Match conditions: Group administrators, User name and All.
     private static bool MatchApplies(string[] tokens, bool isAdmin)
     {
         // Conditions are read as key/value pairs, and an unpaired trailing token is ignored. Keys
@@ -635,8 +638,9 @@ internal static class SetupChecks
             }
         }
 
-        // A bare "Match" with no condition pairs never applies.
-        return tokens.Length >= 2;
+        // "Match All" applies to everyone; a bare "Match" with no condition pairs never applies.
+        return tokens.Length >= 2
+            || (tokens.Length == 1 && tokens[0].Equals("All", StringComparison.OrdinalIgnoreCase));
     }
 
     /// Map an sshd AuthorizedKeysFile token to a concrete path.
@@ -659,6 +663,13 @@ internal static class SetupChecks
             path = path.Replace("__PROGRAMFILES__", programFiles);
         }
 
+        // sshd's tokens: %h is the home directory, %u the user name and %% a literal '%'.
+        path = Regex.Replace(path, "%[%hu]", m => m.Value[1] switch
+        {
+            'h' => profile,
+            'u' => Environment.UserName,
+            _ => "%",
+        });
         path = path.Replace('/', Path.DirectorySeparatorChar);
         if (path.StartsWith('~'))
         {
