@@ -583,27 +583,27 @@ internal static class SetupChecks
             }
         }
 
-        string[] values2;
+        string[] effective;
         string source;
         if (matched is not null)
         {
-            values2 = matched;
+            effective = matched;
             source = matchLabel ?? "sshd_config Match";
         }
         else if (sawGlobal)
         {
-            values2 = global;
+            effective = global;
             source = "sshd_config AuthorizedKeysFile";
         }
         else
         {
-            values2 = global;
+            effective = global;
             source = "OpenSSH default (.ssh/authorized_keys)";
         }
 
         // AuthorizedKeysFile can list several files. Only the first one is reported as the file
         // sshd reads.
-        string path = ExpandSshdPath(values2[0], profile);
+        string path = ExpandSshdPath(effective[0], profile);
         return new ParsedKeyFile(path, source);
     }
 
