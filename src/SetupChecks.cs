@@ -618,8 +618,7 @@ internal static class SetupChecks
             string value = tokens[i + 1];
             if (key.Equals("Group", StringComparison.OrdinalIgnoreCase))
             {
-                bool wantsAdmins = value.Equals("administrators", StringComparison.OrdinalIgnoreCase)
-                    || value.Equals("Administrators", StringComparison.OrdinalIgnoreCase);
+                bool wantsAdmins = value.Equals("administrators", StringComparison.OrdinalIgnoreCase);
                 if (wantsAdmins && !isAdmin)
                 {
                     return false;
