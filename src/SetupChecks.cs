@@ -752,7 +752,7 @@ internal static class SetupChecks
             // than the pipe buffer and wedges, this returns the generic hint instead of hanging
             // the check thread forever.
             var stdout = p.StandardOutput.ReadToEndAsync();
-            var stderr = p.StandardError.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             // Waits at most four seconds, then kills tailscale.exe so a stuck child does not
             // outlive the check.
             if (!p.WaitForExit(4000))
@@ -767,8 +767,6 @@ internal static class SetupChecks
 
                 return "Open Tailscale and sign in.";
             }
-
-            _ = stderr;
 
             using JsonDocument doc = JsonDocument.Parse(stdout.Result);
             string? state = doc.RootElement.TryGetProperty("BackendState", out var s)
