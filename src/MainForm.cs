@@ -16,7 +16,7 @@ public sealed class MainForm : Form
     // Stored outside the app folder, in a place the user can write: the bridge must be able
     // to write to its data directory at runtime.
     private readonly string _dataDir = ResolveDataDir();
-    private string SettingsPath => Path.Combine(_dataDir, "window.json");
+    private string SavedWindowPath => Path.Combine(_dataDir, "window.json");
     private BridgeServer? _bridge;
     private string? LastBridgeError { get; set; }       // why the bridge failed to start, for Bridge status
     private NotifyIcon? _tray;
@@ -482,7 +482,7 @@ public sealed class MainForm : Form
                 Bounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds,
                 Maximized = WindowState == FormWindowState.Maximized,
             };
-            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(saved));
+            File.WriteAllText(SavedWindowPath, JsonSerializer.Serialize(saved));
         }
         catch { /* best effort */ }
     }
@@ -491,8 +491,8 @@ public sealed class MainForm : Form
     {
         try
         {
-            if (!File.Exists(SettingsPath)) return;
-            var saved = JsonSerializer.Deserialize<SavedWindow>(File.ReadAllText(SettingsPath));
+            if (!File.Exists(SavedWindowPath)) return;
+            var saved = JsonSerializer.Deserialize<SavedWindow>(File.ReadAllText(SavedWindowPath));
             // Missing, unreadable or smaller-than-200px data keeps the default size and position.
             if (saved is null || saved.Bounds.Width < 200 || saved.Bounds.Height < 200) return;
             // Only restore onto a monitor that is still there.
