@@ -109,11 +109,11 @@ public sealed class MainForm : Form
     {
         // Segoe MDL2 Assets glyphs: Back E72B, Forward E72A, Refresh E72C, Home E80F, Settings E713.
         var iconFont = new Font("Segoe MDL2 Assets", 15f);
-        const int btn = 46; // matches railButton
+        const int buttonSize = 46;
         var tips = new ToolTip();
         GxButton Btn(string glyph, string tip, Action onClick)
         {
-            var b = new GxButton { Text = glyph, Size = new Size(btn, btn), Font = iconFont };
+            var b = new GxButton { Text = glyph, Size = new Size(buttonSize, buttonSize), Font = iconFont };
             tips.SetToolTip(b, tip);
             b.Click += (_, _) => onClick();
             return b;
